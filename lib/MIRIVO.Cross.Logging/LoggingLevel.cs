@@ -1,0 +1,11 @@
+namespace MIRIVO.Cross.Logging
+{
+    public enum LoggingLevel
+    {
+        Verbose,
+        Info,
+        Error,
+        Critical,
+        Exception
+    }
+}
