@@ -61,6 +61,7 @@ namespace MIRIVO.Bg.BackgroundApp
 
         private static Dictionary<string, IBackgroundProject> _assemblyTable = null;
         private static readonly Object _lockConnectionResult = new();
+        private static readonly Object _lockAssemblyTable = new();
 
         private static string _privateKey = string.Empty;
         private static string _publicKey = string.Empty;
@@ -396,6 +397,7 @@ namespace MIRIVO.Bg.BackgroundApp
                 if (_hPowerNotify != IntPtr.Zero)
                 {
                     UnregisterSuspendResumeNotification(_hPowerNotify);
+                    _hPowerNotify = IntPtr.Zero;
                 }
 
                 ExecuteFunction(EventEnum.BOProcessTerminated);
@@ -623,8 +625,11 @@ namespace MIRIVO.Bg.BackgroundApp
         {
             try
             {
-                if (_assemblyTable == null)
-                    _assemblyTable = new Dictionary<string, IBackgroundProject>();
+                lock (_lockAssemblyTable)
+                {
+                    if (_assemblyTable == null)
+                        _assemblyTable = new Dictionary<string, IBackgroundProject>();
+                }
 
                 // Every module receives the same connection and key pair. The keys are loaded here
                 // if they are not cached yet.
@@ -644,9 +649,13 @@ namespace MIRIVO.Bg.BackgroundApp
                     engine.AssignAppShutdownAction(ProcessExitJobs);
                     // Only modules whose Initial returns true are kept and receive events. Adding
                     // a key that is already loaded throws, which ends this LoadDlls call.
+                    // The lock keeps the table whole while events read it on other threads.
                     if (engine.Initial() == true)
                     {
-                        _assemblyTable.Add(module.Key, engine);
+                        lock (_lockAssemblyTable)
+                        {
+                            _assemblyTable.Add(module.Key, engine);
+                        }
                     }
                 }
             }
@@ -663,7 +672,15 @@ namespace MIRIVO.Bg.BackgroundApp
                 // key_index follows the position in _assemblyTable, so the log can name the key of
                 // a null entry.
                 int key_index = 0;
-                foreach (var engine in _assemblyTable.Values)
+                // The modules are called from a copy, so a module loaded meanwhile by the licence
+                // command cannot change the table during the loop.
+                IBackgroundProject[] engines;
+                lock (_lockAssemblyTable)
+                {
+                    engines = _assemblyTable.Values.ToArray();
+                }
+
+                foreach (var engine in engines)
                 {
                     if (engine == null)
                     {
