@@ -178,7 +178,7 @@ namespace MIRIVO.Bg.BackgroundApp
             
                 // The device check fails when the SSID is null or empty, and the app then exits
                 // before connecting.
-                if (SysInfoSnityCheck() != true)
+                if (SysInfoSanityCheck() != true)
                         {
                             App.Current.Shutdown();
                             return;
@@ -311,7 +311,7 @@ namespace MIRIVO.Bg.BackgroundApp
             ProcessExitJobs();
         }
 
-        private bool SysInfoSnityCheck() {
+        private bool SysInfoSanityCheck() {
             bool bRet = false;
 
             try
