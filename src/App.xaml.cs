@@ -218,10 +218,10 @@ namespace MIRIVO.Bg.BackgroundApp
                 AppDomain.CurrentDomain.ProcessExit += new EventHandler(CurrentDomain_ProcessExit);
                 SystemEvents.SessionEnding += SystemEvents_SessionEnding;
 
-                // Flag 2 is DEVICE_NOTIFY_CALLBACK: notifications arrive through the callback in
+                // With DEVICE_NOTIFY_CALLBACK, notifications arrive through the callback in
                 // _deviceNotifyParms, not as window messages. The handle is kept so
                 // ProcessExitJobs can unregister it.
-                _hPowerNotify = RegisterSuspendResumeNotification(ref _deviceNotifyParms, 2);
+                _hPowerNotify = RegisterSuspendResumeNotification(ref _deviceNotifyParms, DEVICE_NOTIFY_CALLBACK);
 
                 _observer = CrossModulesObserver.GetInstance();
                 _observer.Subscribe(ObserverEventHandler);
