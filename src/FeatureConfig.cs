@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Controls;
 using MIRIVO.Bg.BackgroundBasic;
 using MIRIVO.Cross.CommonLib;
 using MIRIVO.Cross.CommonLib.AppData;
@@ -59,7 +58,7 @@ namespace MIRIVO.Bg.BackgroundApp
         {
             var imports = new Dictionary<string, string>();
 
-            var currentDllPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location); ;
+            var currentDllPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
             foreach (var item in _backgroundDllModule)
             {
